@@ -1,5 +1,3 @@
-using BepInEx.IL2CPP.Utils;
-using GameData;
 using HarmonyLib;
 using LevelGeneration;
 using System;
@@ -17,7 +15,7 @@ namespace PingEverything
         /// Every state change is stored as text so a running AddPing can tell when the game has
         /// left the level.
         /// </summary>
-        public static void Postfix(GameStateManager nextState)
+        public static void Postfix(eGameStateName nextState)
         {
             state = $"{nextState}";
 

@@ -2,10 +2,8 @@ using BepInEx;
 using HarmonyLib;
 using Player;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 using BepInEx.IL2CPP;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 
 namespace PingEverything
@@ -18,7 +16,7 @@ namespace PingEverything
     public override void Load()
     {
       m_Harmony = new Harmony("Mibevo.PingEverything");
-      m_Harmony.PatchAll(typeof(Patch_PlayerAgent));
+      m_Harmony.PatchAll();
     }
   }
 
