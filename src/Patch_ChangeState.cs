@@ -54,7 +54,7 @@ namespace PingEverything
                     // duplicates and counts only new ones.
                     if (!hasAdd)
                     {
-                        var pt = part.gameObject.AddComponent<PlayerPingTarget>();
+                        part.gameObject.AddComponent<PlayerPingTarget>();
                         
                         total++;
                     }

@@ -11,7 +11,6 @@ namespace PingEverything
 
         public static void Postfix(LG_Floor __instance)
         {
-            var k = $"{__instance.gameObject.name}";
             // Each floor Setup overwrites this, so the most recently set-up floor becomes the root
             // that AddPing marks.
             worldroot = __instance.gameObject;

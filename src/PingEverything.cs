@@ -147,7 +147,7 @@ namespace PingEverything
                   GameObject obj = transf.gameObject;
                   if (obj.GetComponent<PlayerPingTarget>() != null && obj.GetComponent<EnemyRagdollBodyData>() != null)
                   {
-                    UnityEngine.Object.Destroy((UnityEngine.Object)obj.GetComponent<PlayerPingTarget>());
+                    UnityEngine.Object.Destroy(obj.GetComponent<PlayerPingTarget>());
                   }
                 }
               }
@@ -165,7 +165,7 @@ namespace PingEverything
 
                     if (!hasPing)
                     {
-                      PlayerPingTarget player_ping_target = (PlayerPingTarget)obj.AddComponent<PlayerPingTarget>();
+                      obj.AddComponent<PlayerPingTarget>();
                     }
                   }
 
