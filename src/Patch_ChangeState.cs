@@ -9,7 +9,7 @@ namespace PingEverything
     [HarmonyPatch(typeof(GameStateManager), nameof(GameStateManager.ChangeState))]
     internal static class Patch_ChangeState
     {
-        public static string state = $"null";
+        public static string state = "null";
 
         /// <summary>
         /// Every state change is stored as text so a running AddPing can tell when the game has
@@ -17,11 +17,11 @@ namespace PingEverything
         /// </summary>
         public static void Postfix(eGameStateName nextState)
         {
-            state = $"{nextState}";
+            state = nextState.ToString();
 
             // Marking starts only on arrival after the ride, and uses whichever floor was set up
             // last.
-            if (state == $"ReadyToStopElevatorRide")
+            if (state == "ReadyToStopElevatorRide")
             {
                 AddPing(Patch_LG_Floor.worldroot);
             }
@@ -49,7 +49,7 @@ namespace PingEverything
                     if (state != "InLevel" && state != "StopElevatorRide" && state != "ReadyToStopElevatorRide" && state != "ReadyToStartLevel")
                         break;
 
-                    bool hasAdd = (part.gameObject.GetComponent<PlayerPingTarget>() != null) ? true : false;
+                    bool hasAdd = part.gameObject.GetComponent<PlayerPingTarget>() != null;
                     // Objects that already have a target are skipped, so a repeat run adds no
                     // duplicates and counts only new ones.
                     if (!hasAdd)
