@@ -93,7 +93,7 @@ namespace PingEverything
             // The checks run in a fixed order: real ping targets up to 40 units away, then enemy
             // bodies up to 8 units, then plain surfaces up to 40 units. Each later check runs only
             // if no earlier one pinged.
-            if (Physics.Raycast(__instance.CamPos, __instance.FPSCamera.Forward, out raycastHit, 40f, LayerManager.MASK_PING_TARGET, (QueryTriggerInteraction)1))
+            if (Physics.Raycast(__instance.CamPos, __instance.FPSCamera.Forward, out raycastHit, 40f, LayerManager.MASK_PING_TARGET, QueryTriggerInteraction.Ignore))
             {
               __instance.m_pingTarget = raycastHit.collider.GetComponentInChildren<iPlayerPingTarget>();
               __instance.m_pingPos = raycastHit.point;
@@ -113,7 +113,7 @@ namespace PingEverything
             }
             if (!did_ping)
             {
-              if (Physics.Raycast(__instance.CamPos, __instance.FPSCamera.Forward, out raycastHit, 8f, LayerManager.MASK_BULLETWEAPON_RAY, (QueryTriggerInteraction)1))
+              if (Physics.Raycast(__instance.CamPos, __instance.FPSCamera.Forward, out raycastHit, 8f, LayerManager.MASK_BULLETWEAPON_RAY, QueryTriggerInteraction.Ignore))
               {
                 // The true argument also includes inactive children. Ragdoll parts that lack a
                 // ping target get a temporary one with the enemy marker style.
@@ -154,7 +154,7 @@ namespace PingEverything
             }
             if (!did_ping)
             {
-              if (Physics.Raycast(__instance.CamPos, __instance.FPSCamera.Forward, out raycastHit, 40f, LayerManager.MASK_DEFAULT, (QueryTriggerInteraction)1))
+              if (Physics.Raycast(__instance.CamPos, __instance.FPSCamera.Forward, out raycastHit, 40f, LayerManager.MASK_DEFAULT, QueryTriggerInteraction.Ignore))
               {
                 // Every object under the hit collider without a ping target gets one, so any
                 // surface can be marked. These components are kept.
